@@ -199,7 +199,7 @@ namespace SBUpdater
                             {
                                 foreach (var rel in relList.Distinct(StringComparer.OrdinalIgnoreCase))
                                 {
-                                    var srcFile = Path.Combine(_tempDir, rel);
+                                    var srcFile = Path.Combine(_tempDir, f.Name, rel);
                                     var dstFile = Path.Combine(targetRootForFolder, rel);
                                     // 이미 설치되어 있는 SBUpdater.exe는 폴더 패키지에서 덮어쓰지 않음
                                     if (string.Equals(Path.GetFileName(rel), "SBUpdater.exe", StringComparison.OrdinalIgnoreCase) && IsSbUpdaterInstalledInInstallDir())
@@ -485,7 +485,7 @@ namespace SBUpdater
                             if (rel.StartsWith(prefix, StringComparison.Ordinal)) rel = rel.Substring(prefix.Length);
                             rel = rel.TrimStart('/');
                             var relPath = rel.Replace('/', Path.DirectorySeparatorChar);
-                            var destTemp = Path.Combine(_tempDir, relPath);
+                            var destTemp = Path.Combine(_tempDir, f.Name, relPath);
                             long? knownSize = folderSize.TryGetValue(fileUrl, out var plannedSize) ? plannedSize : null;
 
                             if (!await DownloadToFileWithProgressAsync(fileUri, destTemp, rel, TrackProgress(knownSize)).ConfigureAwait(false))
@@ -891,7 +891,7 @@ namespace SBUpdater
                             {
                                 if (string.Equals(rel, "SBUpdater.exe", StringComparison.OrdinalIgnoreCase) && selfInstalled)
                                     continue;
-                                var srcFile = Path.Combine(_tempDir, rel);
+                                var srcFile = Path.Combine(_tempDir, f.Name, rel);
                                 var dstFile = Path.Combine(targetRoot, rel);
                                 Directory.CreateDirectory(Path.GetDirectoryName(dstFile)!);
                                 File.Copy(srcFile, dstFile, overwrite: true);
@@ -1146,7 +1146,7 @@ namespace SBUpdater
                     {
                         Log(customStartMessage);
                     }
-                    await using (var client = await CreateFtpClient(uri, cred))
+                    await using (var client = await CreateFtpClient(uri, cred).ConfigureAwait(false))
                     {
                         await client.Connect().ConfigureAwait(false);
 
@@ -1540,7 +1540,7 @@ namespace SBUpdater
                         long prev = 0;
                         Log("다운로드 시작: " + displayName + (totalHint != null ? $" ({totalHint.Value} bytes)" : ""));
 
-                        var progress = new Progress<FtpProgress>(p =>
+                        var progress = new InlineProgress<FtpProgress>(p =>
                         {
                             var delta = p.TransferredBytes - prev;
                             prev = p.TransferredBytes;
@@ -1644,7 +1644,7 @@ namespace SBUpdater
             };
 
             // 내부 네트워크에서는 내부 IP로 변경하여 접근
-            if (await IsInternalNetworkAsync() && host == "203.0.113.79")
+            if (await IsInternalNetworkAsync().ConfigureAwait(false) && host == "203.0.113.79")
             {
                 client7.Host = "192.168.26.79"; // 내부 IP로 변경
             }
@@ -1654,7 +1654,7 @@ namespace SBUpdater
 
         private static async Task<bool> IsInternalNetworkAsync()
         {
-            var client = new HttpClient();
+            using var client = new HttpClient();
 
             var ip = await GetPublicIPAsync(client).ConfigureAwait(false);
             if (string.IsNullOrWhiteSpace(ip)) return false;
@@ -1759,6 +1759,7 @@ namespace SBUpdater
 
                 var script = new StringBuilder();
                 script.AppendLine("@echo off");
+                script.AppendLine("chcp 65001 >nul");
                 script.AppendLine("setlocal enableextensions");
                 script.AppendLine($"set NEW=\"{newExePath}\"");
                 script.AppendLine($"set TARGET=\"{self}\"");
@@ -1767,7 +1768,7 @@ namespace SBUpdater
                 script.AppendLine($"set LOG=\"{log}\"");
                 script.AppendLine("set WAITPROC=300");
                 script.AppendLine("set RETRIES=300");
-                script.AppendLine("echo [%%date%% %%time%%] selfswap start > %LOG%");
+                script.AppendLine("echo [%date% %time%] selfswap start > %LOG%");
                 script.AppendLine("echo NEW=%NEW% >> %LOG%");
                 script.AppendLine("echo TARGET=%TARGET% >> %LOG%");
                 script.AppendLine("echo PID=%PID% >> %LOG%");
@@ -1778,36 +1779,36 @@ namespace SBUpdater
                 script.AppendLine("  timeout /t 1 /nobreak >nul");
                 script.AppendLine("  set /a WAITPROC-=1");
                 script.AppendLine("  if %WAITPROC% gtr 0 goto waitproc");
-                script.AppendLine("  echo [%%date%% %%time%%] timeout waiting process >> %LOG%");
+                script.AppendLine("  echo [%date% %time%] timeout waiting process >> %LOG%");
                 script.AppendLine(")");
                 // 대상 파일의 읽기 전용/숨김/시스템 속성 제거 시도
                 script.AppendLine("attrib -r -s -h %TARGET% >nul 2>&1");
                 // 파일 교체 (잠금 해제될 때까지 반복)
                 script.AppendLine(":waitreplace");
-                script.AppendLine("echo [%%date%% %%time%%] try replace >> %LOG%");
+                script.AppendLine("echo [%date% %time%] try replace >> %LOG%");
                 script.AppendLine("move /y %NEW% %TARGET% >> %LOG% 2>&1");
                 script.AppendLine("if errorlevel 1 (");
                 // Fallback: 기존 파일을 강제 삭제 후 복사
-                script.AppendLine("  echo [%%date%% %%time%%] move failed, try delete+copy >> %LOG%");
+                script.AppendLine("  echo [%date% %time%] move failed, try delete+copy >> %LOG%");
                 script.AppendLine("  del /f /q %TARGET% >> %LOG% 2>&1");
                 script.AppendLine("  copy /b /y %NEW% %TARGET% >> %LOG% 2>&1");
                 script.AppendLine("  if errorlevel 1 (");
                 script.AppendLine("    timeout /t 1 /nobreak >nul");
                 script.AppendLine("    set /a RETRIES-=1");
                 script.AppendLine("    if %RETRIES% gtr 0 goto waitreplace");
-                script.AppendLine("    echo [%%date%% %%time%%] replace failed (timeout) >> %LOG%");
+                script.AppendLine("    echo [%date% %time%] replace failed (timeout) >> %LOG%");
                 script.AppendLine("    exit /b 1");
                 script.AppendLine("  )");
                 script.AppendLine(")");
-                script.AppendLine("echo [%%date%% %%time%%] start new process >> %LOG%");
+                script.AppendLine("echo [%date% %time%] start new process >> %LOG%");
                 script.AppendLine("start \"\" %TARGET% %ARGS%");
                 script.AppendLine("del %NEW% >nul 2>&1");
-                script.AppendLine("echo [%%date%% %%time%%] done >> %LOG%");
+                script.AppendLine("echo [%date% %time%] done >> %LOG%");
                 script.AppendLine("del \"%~f0\" >nul 2>&1");
                 script.AppendLine("exit /b 0");
 
                 Directory.CreateDirectory(Path.GetDirectoryName(scriptPath)!);
-                await File.WriteAllTextAsync(scriptPath, script.ToString(), Encoding.Default).ConfigureAwait(false);
+                await File.WriteAllTextAsync(scriptPath, script.ToString(), new UTF8Encoding(false)).ConfigureAwait(false);
 
                 Log("SBUpdater.exe 업데이트 스크립트를 실행합니다(관리자 권한 요청). 이 프로세스가 종료되면 교체가 진행됩니다.");
                 // 배치는 관리자 권한으로 실행 (UAC 요청)
@@ -1858,6 +1859,14 @@ namespace SBUpdater
                 try { Log("SBUpdater.exe 업데이트 적용을 위해 프로세스를 종료합니다."); } catch { }
                 Environment.Exit(0);
             }
+        }
+
+        // 진행률을 보고한 스레드에서 바로 순서대로 처리(Progress<T>는 컨텍스트가 없으면 스레드 풀에서 동시에 실행됨)
+        private sealed class InlineProgress<T> : IProgress<T>
+        {
+            private readonly Action<T> _report;
+            public InlineProgress(Action<T> report) => _report = report;
+            public void Report(T value) => _report(value);
         }
 
         // CMD 실행용 인자 이스케이프(간단): 따옴표 처리

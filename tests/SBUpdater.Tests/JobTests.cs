@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Win32;
@@ -50,12 +51,16 @@ namespace SBUpdater.Tests
             c.Serve("Excel/x1.txt", "x1");
             c.Serve("Excel/sub/deep/x3.txt", "x3");
             Directory.CreateDirectory(Path.Combine(c.Remote, "Excel", "empty"));
-            c.Manifest("1.2.0", "{\"name\":\"Excel\",\"target\":\"Excel\"}");
+            c.Serve("Word/x1.txt", "w1");
+            c.Serve("x1.txt", "root");
+            c.Manifest("1.2.0", "{\"name\":\"Excel\",\"target\":\"Excel\"},{\"name\":\"Word\",\"target\":\"Word\"},{\"name\":\"x1.txt\"}");
 
             var (code, _) = c.Ftp("--user", "sb", "--password", "pw", "--silent", "--no-restart");
 
             Assert.Equal(0, code);
             Assert.Equal("x1", c.Installed("Excel/x1.txt"));
+            Assert.Equal("w1", c.Installed("Word/x1.txt"));
+            Assert.Equal("root", c.Installed("x1.txt"));
             Assert.Equal("x3", c.Installed("Excel/sub/deep/x3.txt"));
             Assert.True(Directory.Exists(Path.Combine(c.Install, "Excel", "empty")));
 
@@ -81,6 +86,14 @@ namespace SBUpdater.Tests
             Case.Write(Path.Combine(ini.Install, "Version.ini"), "9.9\n0.1\n\n");
             ini.Manifest("1.0.0.0");
             Assert.Contains("새 버전이 있습니다: 0.1 → 1.0.0.0", ini.Http("--check").output);
+
+            // UI 스레드처럼 막힌 컨텍스트에서 FTP로 CheckOnly를 불러도 교착되지 않는다
+            var service = new UpdaterService(new CommandLineOptions { Server = "127.0.0.1:" + _servers.FtpPort, RemotePath = ini.Name, FtpUser = "sb", FtpPassword = "pw", InstallDir = ini.Install }, null);
+            bool? needed = null;
+            var ui = new Thread(() => { SynchronizationContext.SetSynchronizationContext(new BlockedUi()); needed = service.CheckOnly(); }) { IsBackground = true };
+            ui.Start();
+            Assert.True(ui.Join(TimeSpan.FromSeconds(20)));
+            Assert.True(needed);
 
             File.Delete(Path.Combine(ini.Remote, "manifest.json"));
             Assert.Equal(1, ini.Http("--check").code);
@@ -198,7 +211,7 @@ namespace SBUpdater.Tests
         {
             var stubs = AppDomain.CurrentDomain.BaseDirectory;
             while (!Directory.Exists(Path.Combine(stubs, "stubs"))) stubs = Path.GetDirectoryName(stubs.TrimEnd('/'))!;
-            var work = Servers.NewDir("self");
+            var work = Servers.NewDir("self-한글");
             var oldPath = Environment.GetEnvironmentVariable("PATH");
             var oldDir = Environment.CurrentDirectory;
             Environment.SetEnvironmentVariable("PATH", Path.Combine(stubs, "stubs") + Path.PathSeparator + oldPath);
@@ -213,12 +226,14 @@ namespace SBUpdater.Tests
                 Assert.True(service.SelfUpdateScheduled);
 
                 var script = Path.Combine(Path.GetTempPath(), "SBUpdater", "sbupdater_selfswap.cmd");
-                var text = File.ReadAllText(script);
+                var text = new UTF8Encoding(false, true).GetString(File.ReadAllBytes(script));
+                Assert.StartsWith("@echo off", text);
+                Assert.InRange(text.IndexOf("chcp 65001", StringComparison.Ordinal), 1, text.IndexOf("set NEW=", StringComparison.Ordinal));
                 Assert.Contains($"set NEW=\"{newExe}\"", text);
                 Assert.Contains("set PID=" + Process.GetCurrentProcess().Id, text);
 
                 var log = Path.Combine(work, "cmd.exe.log");
-                for (var i = 0; i < 100 && !File.Exists(log); i++) Thread.Sleep(100);
+                for (var i = 0; i < 100 && (!File.Exists(log) || new FileInfo(log).Length == 0); i++) Thread.Sleep(100);
                 Assert.Equal("/C " + script, File.ReadAllText(log).Trim());
             }
             finally
@@ -226,6 +241,12 @@ namespace SBUpdater.Tests
                 Environment.SetEnvironmentVariable("PATH", oldPath);
                 Environment.CurrentDirectory = oldDir;
             }
+        }
+
+        // 게시된 작업을 실행하지 못하는(막힌) UI 스레드의 컨텍스트
+        private sealed class BlockedUi : SynchronizationContext
+        {
+            public override void Post(SendOrPostCallback d, object? state) { }
         }
     }
 }
