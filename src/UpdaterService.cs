@@ -1218,9 +1218,9 @@ namespace SBUpdater
             var queue = new Queue<string>();
             queue.Enqueue(baseDirAbsolutePath);
 
-            await using (var client2 = await CreateFtpClient(baseDirUri, cred))
+            await using (var client = await CreateFtpClient(baseDirUri, cred))
             {
-                await client2.Connect().ConfigureAwait(false);
+                await client.Connect().ConfigureAwait(false);
                 // client is connected by this point
 
                 var baseUriForRelative = new Uri(baseDirUri.Scheme + "://" + baseDirUri.Authority + "/");
@@ -1233,7 +1233,7 @@ namespace SBUpdater
                     FtpListItem[] items;
                     try
                     {
-                        items = await client2.GetListing(cur).ConfigureAwait(false) ?? Array.Empty<FtpListItem>();
+                        items = await client.GetListing(cur).ConfigureAwait(false) ?? Array.Empty<FtpListItem>();
                     }
                     catch (Exception ex)
                     {
@@ -1315,11 +1315,11 @@ namespace SBUpdater
                 var baseDirAbsolutePath = Uri.UnescapeDataString(dirUri.AbsolutePath);
                 var remainingPath = baseDirAbsolutePath;
 
-                await using (var client3 = await CreateFtpClient(dirUri, cred))
+                await using (var client = await CreateFtpClient(dirUri, cred))
                 {
-                    await client3.Connect().ConfigureAwait(false);
+                    await client.Connect().ConfigureAwait(false);
 
-                    var items = await client3.GetListing(remainingPath).ConfigureAwait(false);
+                    var items = await client.GetListing(remainingPath).ConfigureAwait(false);
                     var names = items?.Select(i => i.Name).Where(n => !string.IsNullOrWhiteSpace(n)).ToList();
                     return names ?? new List<string>();
                 }
@@ -1330,12 +1330,12 @@ namespace SBUpdater
         {
             try
             {
-                await using (var client4 = await CreateFtpClient(fileUri, cred))
+                await using (var client = await CreateFtpClient(fileUri, cred))
                 {
-                    await client4.Connect().ConfigureAwait(false);
+                    await client.Connect().ConfigureAwait(false);
 
                     var path = Uri.UnescapeDataString(fileUri.AbsolutePath);
-                    var size = await client4.GetFileSize(path).ConfigureAwait(false);
+                    var size = await client.GetFileSize(path).ConfigureAwait(false);
                     return size < 0 ? null : size;
                 }
             }
@@ -1349,12 +1349,12 @@ namespace SBUpdater
         {
             try
             {
-                await using (var client5 = await CreateFtpClient(fileOrDirUri, cred))
+                await using (var client = await CreateFtpClient(fileOrDirUri, cred))
                 {
-                    await client5.Connect().ConfigureAwait(false);
+                    await client.Connect().ConfigureAwait(false);
 
                     var path = Uri.UnescapeDataString(fileOrDirUri.AbsolutePath);
-                    var modified = await client5.GetModifiedTime(path).ConfigureAwait(false);
+                    var modified = await client.GetModifiedTime(path).ConfigureAwait(false);
                     var mod = modified;
                     var dt = mod.Kind == DateTimeKind.Utc ? mod : (mod.Kind == DateTimeKind.Local ? mod.ToUniversalTime() : DateTime.SpecifyKind(mod, DateTimeKind.Utc));
                     return new DateTimeOffset(dt);
@@ -1527,14 +1527,14 @@ namespace SBUpdater
                     var cred = OptionAccess.GetFtpCredential(_opt);
                     if (cred == null) { Log("자격 증명 없음"); return false; }
 
-                    await using (var client6 = await CreateFtpClient(uri, cred))
+                    await using (var client = await CreateFtpClient(uri, cred))
                     {
-                        await client6.Connect().ConfigureAwait(false);
+                        await client.Connect().ConfigureAwait(false);
 
                         var path = Uri.UnescapeDataString(uri.AbsolutePath);
 
                         // 사전 크기 측정(가능하면)
-                        long totalSize = await client6.GetFileSize(path).ConfigureAwait(false);
+                        long totalSize = await client.GetFileSize(path).ConfigureAwait(false);
                         long? totalHint = totalSize >= 0 ? totalSize : (long?)null;
 
                         long prev = 0;
@@ -1547,7 +1547,7 @@ namespace SBUpdater
                             if (delta > 0) onProgress(delta, totalHint);
                         });
 
-                        var status = await client6.DownloadFile(destPath, path, FtpLocalExists.Overwrite, FtpVerify.None, progress).ConfigureAwait(false);
+                        var status = await client.DownloadFile(destPath, path, FtpLocalExists.Overwrite, FtpVerify.None, progress).ConfigureAwait(false);
                         if (status == FtpStatus.Success)
                         {
                             Log("다운로드 완료: " + displayName);
@@ -1635,7 +1635,7 @@ namespace SBUpdater
             int port = uri.IsDefaultPort ? 0 : uri.Port;
 
             // 지정 포트가 없으면 FluentFTP 기본 포트(21) 사용
-            var client7 = new AsyncFtpClient(host, cred.UserName, cred.Password, port)
+            var client = new AsyncFtpClient(host, cred.UserName, cred.Password, port)
             {
                 Config = new FtpConfig
                 {
@@ -1646,10 +1646,10 @@ namespace SBUpdater
             // 내부 네트워크에서는 내부 IP로 변경하여 접근
             if (await IsInternalNetworkAsync().ConfigureAwait(false) && host == "203.0.113.79")
             {
-                client7.Host = "192.168.26.79"; // 내부 IP로 변경
+                client.Host = "192.168.26.79"; // 내부 IP로 변경
             }
 
-            return client7;
+            return client;
         }
 
         private static async Task<bool> IsInternalNetworkAsync()
