@@ -1311,18 +1311,15 @@ namespace SBUpdater
 
         private async Task<List<string>> FtpListNamesAsync(Uri dirUri, NetworkCredential cred)
         {
+            var baseDirAbsolutePath = Uri.UnescapeDataString(dirUri.AbsolutePath);
+
+            await using (var client = await CreateFtpClient(dirUri, cred))
             {
-                var baseDirAbsolutePath = Uri.UnescapeDataString(dirUri.AbsolutePath);
-                var remainingPath = baseDirAbsolutePath;
+                await client.Connect().ConfigureAwait(false);
 
-                await using (var client = await CreateFtpClient(dirUri, cred))
-                {
-                    await client.Connect().ConfigureAwait(false);
-
-                    var items = await client.GetListing(remainingPath).ConfigureAwait(false);
-                    var names = items?.Select(i => i.Name).Where(n => !string.IsNullOrWhiteSpace(n)).ToList();
-                    return names ?? new List<string>();
-                }
+                var items = await client.GetListing(baseDirAbsolutePath).ConfigureAwait(false);
+                var names = items?.Select(i => i.Name).Where(n => !string.IsNullOrWhiteSpace(n)).ToList();
+                return names ?? new List<string>();
             }
         }
 
@@ -1355,8 +1352,7 @@ namespace SBUpdater
 
                     var path = Uri.UnescapeDataString(fileOrDirUri.AbsolutePath);
                     var modified = await client.GetModifiedTime(path).ConfigureAwait(false);
-                    var mod = modified;
-                    var dt = mod.Kind == DateTimeKind.Utc ? mod : (mod.Kind == DateTimeKind.Local ? mod.ToUniversalTime() : DateTime.SpecifyKind(mod, DateTimeKind.Utc));
+                    var dt = modified.Kind == DateTimeKind.Utc ? modified : (modified.Kind == DateTimeKind.Local ? modified.ToUniversalTime() : DateTime.SpecifyKind(modified, DateTimeKind.Utc));
                     return new DateTimeOffset(dt);
                 }
             }
@@ -1535,7 +1531,7 @@ namespace SBUpdater
 
                         // 사전 크기 측정(가능하면)
                         long totalSize = await client.GetFileSize(path).ConfigureAwait(false);
-                        long? totalHint = totalSize >= 0 ? totalSize : (long?)null;
+                        long? totalHint = totalSize >= 0 ? totalSize : null;
 
                         long prev = 0;
                         Log("다운로드 시작: " + displayName + (totalHint != null ? $" ({totalHint.Value} bytes)" : ""));
@@ -1571,8 +1567,7 @@ namespace SBUpdater
                         return false;
                     }
 
-                    var total = resp.Content.Headers.ContentLength;
-                    long? totalHint = total;
+                    var totalHint = resp.Content.Headers.ContentLength;
 
                     Log("다운로드 시작(HTTP): " + displayName + (totalHint != null ? $" ({totalHint.Value} bytes)" : ""));
 
