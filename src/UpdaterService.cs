@@ -858,7 +858,8 @@ namespace SBUpdater
         }
 
         private bool StageUpdate()
-        {            // StageUpdate: 공용 사본이 아니라 실행 중 파일이 잠겨있더라도
+        {
+            // StageUpdate: 공용 사본이 아니라 실행 중 파일이 잠겨있더라도
             // 새 파일 목록을 Staging 폴더(app-<remoteVersion>)에 구성한다.
 
             if (_manifest == null || string.IsNullOrWhiteSpace(_manifest.Version))
@@ -1153,7 +1154,6 @@ namespace SBUpdater
                         async Task<byte[]?> FtpDownloadBytesAsync(string path)
                         {
                             using var ms = new MemoryStream();
-                            // AsyncFtpClient provides Task-based APIs; no extra interface cast needed
                             var ok = await client.DownloadStream(ms, path).ConfigureAwait(false);
                             if (!ok)
                             {
@@ -1221,10 +1221,9 @@ namespace SBUpdater
             await using (var client = await CreateFtpClient(baseDirUri, cred))
             {
                 await client.Connect().ConfigureAwait(false);
-                // client is connected by this point
 
                 var baseUriForRelative = new Uri(baseDirUri.Scheme + "://" + baseDirUri.Authority + "/");
-                var baseDirAbsoluteShim = baseDirAbsolutePath + "/";
+                var baseDirPrefix = baseDirAbsolutePath + "/";
 
                 while (queue.Count > 0)
                 {
@@ -1247,17 +1246,16 @@ namespace SBUpdater
 
                         if (item.Type == FtpObjectType.File)
                         {
-                            var rawCombined = CombineFtpPath(cur, item.Name);
-                            var relative = rawCombined.TrimStart('/');
+                            var relative = CombineFtpPath(cur, item.Name).TrimStart('/');
                             var absUri = new Uri(baseUriForRelative, relative);
                             results.Add((absUri.AbsoluteUri, item.Size, item.Modified));
                         }
                         else if (item.Type == FtpObjectType.Directory)
                         {
-                            var childAbsolutePathRaw = CombineFtpPath(cur, item.Name);
-                            queue.Enqueue(childAbsolutePathRaw);
-                            var rel = childAbsolutePathRaw;
-                            if (rel.StartsWith(baseDirAbsoluteShim, StringComparison.Ordinal)) rel = rel.Substring(baseDirAbsoluteShim.Length);
+                            var childAbsolutePath = CombineFtpPath(cur, item.Name);
+                            queue.Enqueue(childAbsolutePath);
+                            var rel = childAbsolutePath;
+                            if (rel.StartsWith(baseDirPrefix, StringComparison.Ordinal)) rel = rel.Substring(baseDirPrefix.Length);
                             rel = rel.TrimStart('/');
                             if (!string.IsNullOrEmpty(rel)) subDirs.Add(rel);
                         }
